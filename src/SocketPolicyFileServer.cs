@@ -9,6 +9,8 @@ using System.ComponentModel;
 using System.Reflection;
 using log4net;
 
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace WtfConsole
 {
     /// <summary>
