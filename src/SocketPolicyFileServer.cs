@@ -86,7 +86,7 @@ namespace WtfConsole
             }
             catch (Exception globalErr)
             {
-                log.Error("An error occurred while the server was listening on port 843: {0}", globalErr);
+                log.ErrorFormat("An error occurred while the server was listening on port 843: {0}", globalErr);
             }
         }
 

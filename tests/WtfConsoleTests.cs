@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
@@ -96,6 +97,17 @@ namespace WtfConsole.Tests
             string output = Run(noPolicyFileFolder, () => Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 843)));
             Assert.Contains("An error has occurred while starting the server", output);
 
+            TcpListener portTaken = new TcpListener(IPAddress.Loopback, 843);
+            portTaken.Start();
+            try
+            {
+                output = Run(ExeFolder, () => { });
+                Assert.Contains("An error occurred while the server was listening on port 843: System.Net.Sockets.SocketException", output);
+            }
+            finally
+            {
+                portTaken.Stop();
+            }
         }
     }
 }
