@@ -83,6 +83,8 @@ namespace WtfConsole
                 if ((worker = sender as BackgroundWorker) != null)
                     while (!worker.CancellationPending)
                         new Thread(new ParameterizedThreadStart(HandleClientComm)) { IsBackground = true }.Start(listener.AcceptTcpClient());
+
+                listener.Stop();
             }
             catch (Exception globalErr)
             {
@@ -95,9 +97,11 @@ namespace WtfConsole
         /// </summary>
         private void HandleClientComm(object client)
         {
+            TcpClient tcpClient = (TcpClient)client;
             try
             {
-                TcpClient tcpClient = (TcpClient)client;
+                // A client that sends nothing is dropped when the read times out.
+                tcpClient.ReceiveTimeout = 5000;
                 NetworkStream networkStream = tcpClient.GetStream();
                 byte[] buffer = new byte[4096];
 
@@ -136,14 +140,14 @@ namespace WtfConsole
                     // Only one request is served per connection; the loop never repeats.
                     break; //Request has been serviced
                 }
-
-                // Close is skipped if Write throws, leaving the client to be released by the
-                // runtime.
-                tcpClient.Close();
             }
             catch (Exception err)
             {
                 log.ErrorFormat("An error has occured while handling client communication: {0}", err);
+            }
+            finally
+            {
+                tcpClient.Close();
             }
         }
 

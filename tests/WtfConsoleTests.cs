@@ -85,6 +85,8 @@ namespace WtfConsole.Tests
                 byte[] policyFile = File.ReadAllBytes(Path.Combine(ExeFolder, "SocketPolicyFile.xml"));
                 Assert.Equal(policyFile.Concat(new byte[] { 0 }), Exchange("<policy-file-request/>\0"));
                 Assert.Empty(Exchange("<policy-file-request/>"));
+                // A client that sends nothing is dropped before the test's own 10 s read timeout.
+                Assert.Empty(Exchange(""));
             });
             Assert.Contains("Starting server on port 843.", output);
             Assert.Contains("Invalid communication received by server from client", output);
