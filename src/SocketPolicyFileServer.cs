@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Text;
 using System.IO;
-using System.Linq;
 using System.ComponentModel;
 using System.Reflection;
 using log4net;
@@ -48,7 +47,7 @@ namespace WtfConsole
 
             try
             {
-                string currentDir = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                string currentDir = Assembly.GetExecutingAssembly().Location;
                 // Keeps the trailing backslash so the file name can be appended, giving the folder
                 // that holds the executing assembly.
                 currentDir = currentDir.Substring(0, currentDir.LastIndexOf(@"\") + 1);
@@ -82,7 +81,7 @@ namespace WtfConsole
                 // takes effect only after the next connection arrives.
                 if ((worker = sender as BackgroundWorker) != null)
                     while (!worker.CancellationPending)
-                        new Thread(new ParameterizedThreadStart(HandleClientComm)) { IsBackground = true }.Start(listener.AcceptTcpClient());
+                        new Thread(HandleClientComm) { IsBackground = true }.Start(listener.AcceptTcpClient());
 
                 listener.Stop();
             }
@@ -135,7 +134,7 @@ namespace WtfConsole
 
                     // Non-ASCII characters in the policy file are sent as question marks.
                     byte[] buffer2 = encoder.GetBytes(_socketPolicyFileContents);
-                    networkStream.Write(buffer2, 0, buffer2.Count());
+                    networkStream.Write(buffer2, 0, buffer2.Length);
                     networkStream.Flush();
                     // Only one request is served per connection; the loop never repeats.
                     break; //Request has been serviced
