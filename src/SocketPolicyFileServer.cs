@@ -52,9 +52,9 @@ namespace WtfConsole
                 // that holds the executing assembly.
                 currentDir = currentDir.Substring(0, currentDir.LastIndexOf(@"\") + 1);
                 // A missing policy file is caught below, and the listener is then never started.
-                using (FileStream sr = new FileStream(currentDir + "SocketPolicyFile.xml", FileMode.Open))
-                using (StreamReader st = new StreamReader(sr))
-                    _socketPolicyFileContents = string.Format("{0}{1}", st.ReadToEnd(), '\0');
+                using (FileStream fileStream = new FileStream(currentDir + "SocketPolicyFile.xml", FileMode.Open))
+                using (StreamReader reader = new StreamReader(fileStream))
+                    _socketPolicyFileContents = string.Format("{0}{1}", reader.ReadToEnd(), '\0');
 
                 _listenWorker.RunWorkerAsync();
             }
@@ -133,8 +133,8 @@ namespace WtfConsole
                     }
 
                     // Non-ASCII characters in the policy file are sent as question marks.
-                    byte[] buffer2 = encoder.GetBytes(_socketPolicyFileContents);
-                    networkStream.Write(buffer2, 0, buffer2.Length);
+                    byte[] policyFileBytes = encoder.GetBytes(_socketPolicyFileContents);
+                    networkStream.Write(policyFileBytes, 0, policyFileBytes.Length);
                     networkStream.Flush();
                     // Only one request is served per connection; the loop never repeats.
                     break; //Request has been serviced
